@@ -20,6 +20,21 @@ namespace DiscoveryTool.DataAccess
             SPS,
         }
 
+        /// <summary>
+        /// The codes written as errorCode. The three verdicts that follow a finished detection
+        /// are 0; 10 is no driver and 11 a driver that gave no version.
+        /// </summary>
+        public enum ErrorTypes
+        {
+            NO_DRIVER_ERROR = 10,
+            FAILED = 11,
+            PARSING_ERROR = 12,
+            SYSTEM_NOT_VULNERABLE = 0,
+            SYSTEM_VULNERABLE = 0,
+            SYSTEM_PATCHED = 0,
+            FW_FILE_MISSING = 13,
+        }
+
         public bool DllFilePresent { get; private set; } = true;
 
         public Version FwVersions { get; private set; }

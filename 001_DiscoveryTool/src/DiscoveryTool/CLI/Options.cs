@@ -24,11 +24,11 @@ namespace DiscoveryTool.CLI
         [Option('p', "filepath", HelpText = "Optional directory where to save the xml output files. Default is current directory.")]
         public string FilePath { get; set; } = ".\\";
     
-        [HelpOption]
         public string GetUsage()
         {
-            return HelpText.AutoBuild(this,
-              (HelpText current) => HelpText.DefaultParsingErrorsHandler(this, current));
+            var result = new Parser().ParseArguments<Options>(new string[0]);
+            return HelpText.AutoBuild(result,
+              (HelpText current) => HelpText.DefaultParsingErrorsHandler(result, current), example => example);
         }
     }
 }

@@ -23,7 +23,7 @@ namespace DiscoveryTool.CLI
             var options = new Options();
 
             // On a parse failure the usage text is built but not printed, and the process exits.
-            if (!Parser.Default.ParseArguments(args, options)) 
+            if (Parser.Default.ParseArguments(() => options, args).Tag == ParserResultType.NotParsed)
             {
                 options.GetUsage();
                 Environment.Exit(DetectionErrorExitCode);
@@ -131,7 +131,7 @@ namespace DiscoveryTool.CLI
 
             // An unknown platform is reported as an error, but the remaining details are still
             // printed.
-            if(VproData.MeDriver.FwPlatformType == MeDriverData.PlatformType.UNKNOWN)
+            if(VproData.MeDriver.FwPlatformType == MeDriverData.PlatformType.None)
             {
                 Console.WriteLine();
                 Console.Write("Error: Unable to determine platform type.");
@@ -170,7 +170,7 @@ namespace DiscoveryTool.CLI
             Console.WriteLine(String.Format("*** {0} ***", "Risk Assessment"));
             Console.WriteLine(String.Format("{0} {1}", "Based on the analysis performed by this tool:", BizLogic.riskFullNames(BizLogic.currentRisk)));
 
-            if (BizLogic.currentRisk == BizLogic.risks.VULERABLE)
+            if (BizLogic.currentRisk == BizLogic.risks.DISCOVERY_VULNERABLE_NOT_PATCHED)
             {
                 Console.WriteLine("Explanation:");
                 Console.WriteLine(String.Format("The detected version of the {0} firmware is considered vulnerable for INTEL-SA-00125.\r\nContact your system manufacturer for support and remediation of this system.", MeDriverData.getFamilyName(VproData.MeDriver.FwPlatformType)));
