@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace DiscoveryTool.Tests
@@ -14,7 +15,7 @@ namespace DiscoveryTool.Tests
         [InlineData("-d 700", "Invalid delay value supplied: 700secs.")]
         [InlineData("-d abc", "Option 'd, delay' is defined with a bad format.")]
         [InlineData("-p \"\"", "Error in filepath parameter.")]
-        public void RejectedArgumentsExitWithDetectionErrorCode(string arguments, string expectedOutput)
+        public async Task RejectedArgumentsExitWithDetectionErrorCode(string arguments, string expectedOutput)
         {
             var exe = typeof(BizLogic).Assembly.Location;
             var onMono = Type.GetType("Mono.Runtime") != null;
@@ -27,7 +28,7 @@ namespace DiscoveryTool.Tests
             using (var process = Process.Start(start))
             {
                 var error = process.StandardError.ReadToEndAsync();
-                var output = process.StandardOutput.ReadToEnd() + error.Result;
+                var output = process.StandardOutput.ReadToEnd() + await error;
                 process.WaitForExit();
 
                 Assert.Contains(expectedOutput, output);
