@@ -25,7 +25,10 @@ namespace DiscoveryTool.Tests
             var logger = new logWriter(folder, time);
             logger.start();
             logger.log_system_info(OsData.ComputerName, OsData.ComputerManufacturer, OsData.ComputerModel, OsData.CpuBrandstring, OsData.OsVersion);
-            logger.log_me_info(VproData.MeDriver.FwPlatformType, VproData.MeDriver.FwVersions);
+            if (VproData.MeDriver.errorCode == 0)
+            {
+                logger.log_me_info(VproData.MeDriver.FwPlatformType, VproData.MeDriver.FwVersions);
+            }
             logger.log("Status: " + BizLogic.riskFullNames(BizLogic.currentRisk));
             typeof(Program).GetMethod("WriteToConsole", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
             xmlDocWriter.writeDoc(folder, time);
@@ -60,6 +63,14 @@ namespace DiscoveryTool.Tests
             Assert.Contains("<System_Risk>This system is vulnerable.</System_Risk>", report[2]);
             Assert.Contains("<System_Risk_Value>0</System_Risk_Value>", report[2]);
             Assert.Equal(new[] { "HOST-7", "11.8.50.3425", "This system is vulnerable.", "0" }, report.Skip(3));
+        }
+
+        [Fact]
+        public void RegistryGetsStatusWhenTheDriverGaveNoVersion()
+        {
+            var report = Isolated.Run(ScanAndReport, Isolated.IntelHost, "HECI_CLIENTS=MKHI");
+
+            Assert.Equal(new[] { "HOST-7", "Unknown", Messages.MSG_MAY_BE, "11" }, report.Skip(3));
         }
 
         [Fact]

@@ -1,5 +1,7 @@
 using System;
+using System.Threading.Tasks;
 using DiscoveryTool.DataAccess;
+using DiscoveryTool.DataAccess.MeData;
 using Xunit;
 
 namespace DiscoveryTool.Tests
@@ -44,6 +46,37 @@ namespace DiscoveryTool.Tests
             var report = Isolated.Run(Detect, Isolated.IntelHost, engine);
 
             Assert.Equal(new[] { platform, operational, recovery, errorCode, driverAvailable }, report);
+        }
+
+        [Fact]
+        public void MkhiHeaderFieldsKeepToTheirBits()
+        {
+            var header = new MkhiHeci.MKHI_MSG_HEADER { GroupId = 0xFF, Command = 2 };
+            Assert.Equal(0x2FFu, header.data);
+            Assert.False(header.IsResponse);
+
+            header.IsResponse = true;
+            header.Command = 3;
+            Assert.Equal(0x83FFu, header.data);
+            Assert.True(header.IsResponse);
+        }
+
+        [Fact]
+        public void PlainRecoveryVersionIsNotServerFirmware()
+        {
+            var versions = new Versions();
+            versions.SetRecovery(new Version(11, 8, 50, 3425));
+
+            Assert.False(versions.IsSps);
+        }
+
+        [Fact]
+        public async Task ReplacementHoldingTheTargetIsInsertedOncePerMatch()
+        {
+            var replace = Task.Run(() => Utils.ReplaceAllInByteArray(new byte[] { 1, 3, 1 }, new byte[] { 1 }, new byte[] { 1, 2 }));
+
+            Assert.Same(replace, await Task.WhenAny(replace, Task.Delay(5000)));
+            Assert.Equal(new byte[] { 1, 2, 3, 1, 2 }, await replace);
         }
 
         private static void Assess()

@@ -175,7 +175,7 @@ namespace DiscoveryTool
             // if it's Version 0.0.0.0, we can never be sure because we did not find the file!
             if (testedVer.Major == 0)
             {
-                if (currentRisk < risks.DISCOVERY_UNKNOWN)
+                if (currentRisk <= risks.DISCOVERY_UNKNOWN)
                 {
                     currentRisk = risks.DISCOVERY_UNKNOWN;
                     VproData.MeDriver.errorCode = (int)DiscoveryTool.DataAccess.MeDriverData.ErrorTypes.FW_FILE_MISSING;

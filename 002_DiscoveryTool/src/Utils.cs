@@ -102,12 +102,14 @@ namespace DiscoveryTool
 		public static byte[] ReplaceAllInByteArray(byte[] original, byte[] target, byte[] replacement)
 		{
 			int ptr = FindInByteArray(original, target);
-			// Each pass rescans from the start. If replacement contains target, it keeps matching
-			// and the loop never ends.
+			int start = 0;
+			// Each pass searches only past the last inserted replacement, so a replacement that
+			// contains target is not matched again.
 			while (ptr >= 0)
 			{
-				original = ReplaceInByteArray(original, ptr, target.Length, replacement);
-				ptr = FindInByteArray(original, target);
+				original = ReplaceInByteArray(original, start + ptr, target.Length, replacement);
+				start += ptr + (replacement == null ? 0 : replacement.Length);
+				ptr = FindInByteArray(ReplaceInByteArray(original, 0, start, null), target);
 			}
 			return original;
 		}

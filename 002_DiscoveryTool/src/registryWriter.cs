@@ -31,10 +31,9 @@ namespace DiscoveryTool
                     // Main key info
                     WriteBaseInfoToRegistry(key);
                     WriteHwInfoToRegistry(key.CreateSubKey("Hardware Inventory", RegistryKeyPermissionCheck.ReadWriteSubTree));
-                    // If FwVersions is null, the exception ends the write here. Base and hardware
-                    // values stay, but no firmware or status subkeys are created.
-                    WriteMeInfoToRegistry(key.CreateSubKey("ME Firmware Information", RegistryKeyPermissionCheck.ReadWriteSubTree), VproData.MeDriver.FwVersions.OperationalFwVersion);
-                    WriteMeInfoToRegistry(key.CreateSubKey("ME Firmware Recovery Information", RegistryKeyPermissionCheck.ReadWriteSubTree), VproData.MeDriver.FwVersions.RecoveryFwVersion);
+                    // If FwVersions is null, both firmware subkeys get "Unknown".
+                    WriteMeInfoToRegistry(key.CreateSubKey("ME Firmware Information", RegistryKeyPermissionCheck.ReadWriteSubTree), VproData.MeDriver.FwVersions?.OperationalFwVersion);
+                    WriteMeInfoToRegistry(key.CreateSubKey("ME Firmware Recovery Information", RegistryKeyPermissionCheck.ReadWriteSubTree), VproData.MeDriver.FwVersions?.RecoveryFwVersion);
                     WriteStatusToRegistry(key.CreateSubKey("System Status", RegistryKeyPermissionCheck.ReadWriteSubTree));
                 }
             }

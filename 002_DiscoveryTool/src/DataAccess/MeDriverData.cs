@@ -91,15 +91,18 @@ namespace DiscoveryTool.DataAccess
             FwVersions = new Version();
             // FwVersions starts non-null so the probe loop and later checks see a value even if no
             // interface answers.
+            IFwInfo heci = null;
             try
             {
                 FwPlatformType = PlatformType.None;
-                IFwInfo heci = null;
 
                 // Interfaces are tried in this order; the first one with status 0 that returns
                 // versions wins, and heci keeps the last one tried.
                 foreach (var hostEccAvaiability in new[] {"MKHI", "MKHI_FIX", "FWU"})
                 {
+                    // The driver helper holds one connection, so the previous wrapper is released
+                    // before the next one connects.
+                    ((HeciWrapper) heci)?.Dispose();
                     heci = new HeciWrapper(hostEccAvaiability);
 
                     Messages.WriteDebugLine($"{hostEccAvaiability} status: {heci.GetStatus()}");
@@ -149,7 +152,7 @@ namespace DiscoveryTool.DataAccess
                 if (FwVersions != null)
                 {
                     Messages.WriteDebugLine(
-                        $"Firmware data: Maj: {FwVersions.OperationalFwVersion.Major}, Min: {FwVersions.OperationalFwVersion.Minor}, Rev: {FwVersions.OperationalFwVersion.Build}, Build: {FwVersions.OperationalFwVersion.Revision}");
+                        $"Firmware data: Maj: {FwVersions.OperationalFwVersion?.Major}, Min: {FwVersions.OperationalFwVersion?.Minor}, Rev: {FwVersions.OperationalFwVersion?.Build}, Build: {FwVersions.OperationalFwVersion?.Revision}");
 
                     // Order matters: SPS is taken from the reply itself, then TXE by major 3 or 4,
                     // then CSME for major 11 and above, otherwise ME.
@@ -166,7 +169,6 @@ namespace DiscoveryTool.DataAccess
                         }
                     }
                 }
-                ((HeciWrapper) heci).Dispose();
             }
             catch (DllNotFoundException dllNotFoundException)
             {
@@ -180,6 +182,10 @@ namespace DiscoveryTool.DataAccess
                 Messages.WriteDebugLine($"We have an exception: {ex.ToString()}");
                 FwVersions = null;
                 FwPlatformType = PlatformType.None;
+            }
+            finally
+            {
+                ((HeciWrapper) heci)?.Dispose();
             }
         }
 

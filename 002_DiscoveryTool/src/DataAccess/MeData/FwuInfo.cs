@@ -67,6 +67,7 @@ namespace DiscoveryTool.DataAccess.MeData
 
             var stream = Utils.GetBinaryWriter();
             stream.Write((uint) command);
+            stream.Write(data);
 
             data = ((MemoryStream) stream.BaseStream).ToArray();
             Utils.RecycleBinaryWriter(stream);

@@ -388,7 +388,8 @@ namespace DiscoveryTool.DataAccess.MeData
                 {
                     Disconnect();
                     Thread.Sleep(50);
-                    Connect(InterfaceToHeci);
+                    if (Connect(InterfaceToHeci) != 0)
+                        Status = HeciStatus.Disconnected;
                     MeInfo = null;
                 }
 
@@ -406,7 +407,7 @@ namespace DiscoveryTool.DataAccess.MeData
                 }
                 else
                 {
-                    decimal.TryParse(String.Format("{0}.{1}", major, minor), out VersionCache);
+                    decimal.TryParse(String.Format("{0}", major), out VersionCache);
                     tmp = minor;
                     tmp = (tmp/10);
                     VersionCache += tmp;
@@ -433,6 +434,7 @@ namespace DiscoveryTool.DataAccess.MeData
                     return res;
                 }
                 _heciInitRun = true;
+                supported = true;
 
                 IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(5);
                 res = HeciWrapperGen.HECI_doIoctl(CTL_CODE(0x00008000, 0x800, METHOD.BUFFERED, FILE_ACCESS.FILE_READ_ACCESS | FILE_ACCESS.FILE_WRITE_ACCESS),
@@ -486,8 +488,9 @@ namespace DiscoveryTool.DataAccess.MeData
         }
 
         /// <summary>
-        /// After the first call the supported flag turns further calls into no-ops. Dispose and the
-        /// finalizer therefore deinitialise at most once.
+        /// After the first call the supported flag turns further calls into no-ops until Connect
+        /// initialises again. Dispose and the finalizer therefore deinitialise each connection at
+        /// most once.
         /// </summary>
         private void Disconnect()
         {
@@ -555,7 +558,7 @@ namespace DiscoveryTool.DataAccess.MeData
                 {
                     if (SendHeciMessage(Buf, 4000) <= 0)
                     {
-                        Dispose();
+                        Disconnect();
                         Thread.Sleep(50);
                         Connect(_curHeciInterface);
                         return null;

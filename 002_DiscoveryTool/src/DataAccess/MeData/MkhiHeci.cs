@@ -82,6 +82,10 @@ namespace DiscoveryTool.DataAccess.MeData
                 }
             }
             else {
+                // A shorter reply, such as a bare error header, carries no version.
+                if (responseData.Length < 28) {
+                    return null;
+                }
                 GetVersionAck.SetBytes(responseData);
 
                 version.SetOperational(GetVersionAck.version.Code);
@@ -136,8 +140,8 @@ namespace DiscoveryTool.DataAccess.MeData
         public struct MKHI_MSG_HEADER
         {
             /// <summary>
-            /// Packed header word: group in bits 0 to 7, command from bit 8, response flag at bit
-            /// 9, result from bit 17.
+            /// Packed header word: group in bits 0 to 7, command in bits 8 to 14, response flag at
+            /// bit 15, result from bit 17.
             /// </summary>
             public uint data;
             public const uint MKHI_GROUP_ID_SECBOOT = 0xC;
@@ -152,7 +156,7 @@ namespace DiscoveryTool.DataAccess.MeData
 
             private void setDataField(ref uint data, uint value, int loc, uint mask)
             {
-                data |= ((value) & 0xFF);
+                data = (data & ~(mask << loc)) | ((value & mask) << loc);
             }
 
             public uint GroupId
@@ -173,7 +177,7 @@ namespace DiscoveryTool.DataAccess.MeData
             }
 
             private const uint IS_RESPONSE_MASK = 0x1;
-            private const int IS_RESPONSE_LOCATION = 9;
+            private const int IS_RESPONSE_LOCATION = 15;
 
             public bool IsResponse
             {

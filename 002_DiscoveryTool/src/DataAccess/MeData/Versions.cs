@@ -64,13 +64,13 @@ namespace DiscoveryTool.DataAccess.MeData
         }
 
         /// <summary>
-        /// No MajorLo is available here, so IsSps is taken from the version's Major instead.
+        /// No MajorLo is available here, so the firmware is not taken as SPS.
         /// </summary>
         public void SetRecovery(Version version)
         {
             RecoveryFwVersion = version;
             RecoveryFwVersionBlock = new MkhiHeci.FW_VERSION_BLOCK();
-            IsSps = version.Major != 0;
+            IsSps = false;
         }
 
         /// <summary>
