@@ -38,11 +38,11 @@ namespace DiscoveryTool.CLI
             else if(options.DelayInSecs < 0 || options.DelayInSecs > 600)
             {
                 Console.WriteLine(String.Format("Invalid delay value supplied: {0}secs.", options.DelayInSecs));
-                options.GetUsage();
+                Console.WriteLine(options.GetUsage());
                 Environment.Exit(DetectionErrorExitCode);
             }
             //Validate output path
-            if(options.FilePath.Contains(".\\"))
+            if(options.FilePath == ".\\")
             {
                 options.FilePath = Directory.GetCurrentDirectory();
             }
@@ -56,7 +56,7 @@ namespace DiscoveryTool.CLI
                 }catch(Exception)
                 {
                     Console.WriteLine("Error in filepath parameter.");
-                    options.GetUsage();
+                    Console.WriteLine(options.GetUsage());
                     Environment.Exit(DetectionErrorExitCode);
                 }
             }
